@@ -1,0 +1,14 @@
+namespace jalvaRio.Data.Api
+{
+    internal class Addresses
+    {
+        public const string Prefix = "/api/v2_1";
+
+        public static string Server = "https://update.example";
+
+        public static string GetSoftwares = $"{Prefix}/GetSoftwares";
+        public static string GetUpdates = $"{Prefix}/GetUpdates";
+        public static string GetUpdateFiles = $"{Prefix}/GetUpdateFiles";
+        public static string ReportUpdateInstalled = $"{Prefix}/ReportUpdateInstalled";
+    }
+}
