@@ -7,9 +7,6 @@ using System.Threading.Tasks;
 
 namespace jalvaRio.Data.Api
 {
-    // Callback function
-    public delegate void DownloadProgressDelegate(long totalBytesToReceive, long bytesReceived, int progressPercentage);
-
     public class Downloader
     {
         private DownloadProgressDelegate onDownloadProgress;
