@@ -20,7 +20,7 @@ namespace jalvaRio.Service
         const string ImimikSoftwareId = "A7A3EB64-0DA3-4E6D-B7AE-127236521F6E";
 
         AutoResetEvent[] m_WaitHandles = new AutoResetEvent[2];
-        IPC.Server m_IpcServer;
+        Server m_IpcServer;
         AutoResetEvent m_ManualAuthEvent;
         OperationMode m_OperationMode;
         jalvaRioDb m_TheDb;
@@ -59,7 +59,7 @@ namespace jalvaRio.Service
             this.m_ServiceTask = Task.Factory.StartNew(async () =>
             {
                 await ServiceThread(cancellation);
-            }, cancellation, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+            }, cancellation, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
         }
 
         public void StopService()
@@ -83,11 +83,11 @@ namespace jalvaRio.Service
                 {
                     await this.RunUpdateProcess();
 
-                    m_ProcessStatus.State = ProcessState.Complete;
+                    m_ProcessStatus.State = ProcessState.Idle;
                 }
                 catch (GoodException)
                 {
-                    m_ProcessStatus.State = ProcessState.Complete;
+                    m_ProcessStatus.State = ProcessState.Idle;
                 }
                 catch (Exception)
                 {
@@ -104,7 +104,7 @@ namespace jalvaRio.Service
             m_WaitHandles[1] = new AutoResetEvent(false);
             m_ManualAuthEvent = new AutoResetEvent(false);
             m_TheDb = new jalvaRioDb();
-            m_IpcServer = new IPC.Server(this);
+            m_IpcServer = new Server(this);
             m_UpdateClient = new UpdateClient();
             m_Downloader = new Downloader();
             m_ProcessStatus = new ProcessStatus();
@@ -293,7 +293,7 @@ namespace jalvaRio.Service
             {
                 // signal state requiring permisssion
                 m_ManualSelfUpdateAllowed = false;
-                m_ProcessStatus.State = ProcessState.AllowSelfUpdate;
+                m_ProcessStatus.State = ProcessState.WaitingAuthorizeSelfUpdate;
 
                 bool signaled = m_ManualAuthEvent.WaitOne(60 * 1000);
                 if (!signaled)
@@ -500,7 +500,7 @@ namespace jalvaRio.Service
         }
         public void CheckForUpdates()
         {
-            this.m_UiCommand = UICommand.CheckUpdates;
+            this.m_UiCommand = UICommand.CheckForUpdates;
             this.m_WaitHandles[1].Set();
         }
         public void InstallUpdates()
@@ -546,7 +546,7 @@ namespace jalvaRio.Service
             {
                 if (idx == 1)
                 {
-                    if (m_UiCommand == UICommand.CheckUpdates)
+                    if (m_UiCommand == UICommand.CheckForUpdates)
                     {
                         m_RunningManualUpdate = true;
                         await this.CheckRegisteration();
@@ -561,7 +561,7 @@ namespace jalvaRio.Service
                 {
                     this.m_OperationMode = this.m_TheDb.GetOperatingMode();
 
-                    if (m_OperationMode == OperationMode.Manual)
+                    if (m_OperationMode == OperationMode.InstallManual)
                     {
                         // nothing to do in manual mode
                         continue;
@@ -623,7 +623,7 @@ namespace jalvaRio.Service
                 // State change!, downloading mode now
                 m_ProcessStatus.ShowMessage = true;
                 m_ProcessStatus.Message = "Starting download ...";
-                m_ProcessStatus.State = ProcessState.Downloading;
+                m_ProcessStatus.State = ProcessState.DownloadingUpdates;
 
                 foreach (var app in this.m_UpdatesList)
                 {
@@ -640,7 +640,7 @@ namespace jalvaRio.Service
                 }
 
                 m_ProcessStatus.Message = "Preparing to install ...";
-                m_ProcessStatus.State = ProcessState.Installing;
+                m_ProcessStatus.State = ProcessState.InstallingUpdates;
 
                 foreach (var soft in m_UpdatesList)
                 {
@@ -755,7 +755,7 @@ namespace jalvaRio.Service
             // Exclude non selected software during backround mode
             m_ProcessStatus.UnSelectedPresent = false;
 
-            if (this.m_OperationMode == OperationMode.Automatic)
+            if (this.m_OperationMode == OperationMode.InstallSelected)
             {
                 for (int i = 0; i < appsToUpdate.Count; ++i)
                 {

@@ -19,6 +19,7 @@ namespace jalvaRio.Tests
         [Fact]
         public async Task UpdateClientReachesTheServer()
         {
+            m_Server.AddSoftware("app-1", "2.0.0.0");
             var update = m_Server.AddUpdate("app-1", "2.0.0.0");
             m_Server.AddFile(update, "app.txt", "payload");
             var client = new UpdateClient();

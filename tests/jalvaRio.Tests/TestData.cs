@@ -23,13 +23,22 @@ namespace jalvaRio.Tests
         }
 
         /// <summary>
-        /// Removes the data folder, as on a machine where jalvaRio never ran.
+        /// Removes the data folder, as on a machine where jalvaRio never ran. Off Windows its
+        /// files stand beside ProgramData, so the folder that holds both is emptied.
         /// </summary>
         public static void ClearDataFolder()
         {
-            if (Directory.Exists(PathUtils.jalvaRioDataPath))
+            Directory.Delete(Path.GetDirectoryName(ProgramData), true);
+            Directory.CreateDirectory(ProgramData);
+        }
+
+        public static void WaitUntil(Func<bool> condition)
+        {
+            var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+            while (!condition())
             {
-                Directory.Delete(PathUtils.jalvaRioDataPath, true);
+                Assert.True(stopwatch.Elapsed < TimeSpan.FromSeconds(30), "timed out");
+                System.Threading.Thread.Sleep(20);
             }
         }
 

@@ -43,9 +43,14 @@ namespace jalvaRio.Tests
             return port;
         }
 
-        public SoftwareUpdate AddUpdate(string softwareId, string version, SoftwareArch arch = SoftwareArch.Arch_x86)
+        public void AddSoftware(string softwareId, string version, SoftwareArch arch = SoftwareArch.Arch_x86)
         {
             Softwares.Add(new Software() { software_id = softwareId, software_name = "Software " + softwareId, curr_version = version, arch = arch });
+            Write();
+        }
+
+        public SoftwareUpdate AddUpdate(string softwareId, string version)
+        {
             var update = new SoftwareUpdate() { update_id = "upd-" + softwareId + "-" + version, software_id = softwareId, update_name = "Update " + version, description = "Version " + version, software_version = version };
             Updates.Add(update);
             Write();
