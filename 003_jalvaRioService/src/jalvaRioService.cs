@@ -307,7 +307,7 @@ namespace jalvaRio.Service
                 {
                     m_ProcessStatus.Message = "You rejected updating jalvaRio, please try again later";
                     m_ProcessStatus.ShowMessage = true;
-                    return;
+                    throw new GoodException(m_ProcessStatus.Message);
                 }
             }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using jalvaRio.Data;
+using jalvaRio.Data.Api;
 using jalvaRio.Data.IPC;
 using jalvaRio.Service;
 using Xunit;
@@ -16,10 +17,11 @@ namespace jalvaRio.Tests
     public class ServiceTests : IDisposable
     {
         const string ImimikId = "A7A3EB64-0DA3-4E6D-B7AE-127236521F6E";
+        const string jalvaRioId = "40425E6E-10A8-4FB6-89FB-0C516688EEF5";
 
         readonly TestServer m_Server = new TestServer();
         readonly jalvaRioControl m_Control = new jalvaRioControl();
-        readonly jalvaRioService m_Service;
+        jalvaRioService m_Service;
         readonly jalvaRioDb m_Db = new jalvaRioDb();
         readonly string m_InstallPath;
 
@@ -69,6 +71,35 @@ namespace jalvaRio.Tests
                 return state == ProcessState.Idle && states.Contains(ProcessState.CheckingUpdates);
             });
             return states;
+        }
+
+        ProcessStatus WaitForState(ProcessState state)
+        {
+            TestData.WaitUntil(() => m_Control.GetProcessState().State == state);
+            return m_Control.GetProcessState();
+        }
+
+        /// <summary>
+        /// Stops the service and starts it again on the same data, as after the updater ran.
+        /// </summary>
+        void Restart()
+        {
+            m_Service.StopService();
+            m_Service = new jalvaRioService();
+            m_Service.StartService();
+        }
+
+        SoftwareUpdate AddSelfUpdate()
+        {
+            m_Server.AddSoftware(jalvaRioId, "9.0.0.0");
+            var update = m_Server.AddUpdate(jalvaRioId, "9.0.0.0");
+            m_Server.AddFile(update, "selfupdate-test.txt", "new jalvaRio");
+            return update;
+        }
+
+        static string DataFile(string name)
+        {
+            return String.Format("{0}\\{1}", PathUtils.jalvaRioDataPath, name);
         }
 
         string Installed(string name)
@@ -146,6 +177,67 @@ namespace jalvaRio.Tests
             Assert.Equal("Failed", m_Db.GetHistory().Single().Result);
             Assert.Equal("1.0.0.0", m_Db.GetRegisteredSoftware(ImimikId).Version);
             Assert.Empty(m_Server.Server.Reports);
+        }
+    
+        [Fact]
+        public void SelfUpdateRunsTheUpdaterAndIsRecordedAtNextStart()
+        {
+            var update = AddSelfUpdate();
+
+            CheckForUpdates();
+            TestData.WaitUntil(() => File.Exists(DataFile("selfUpdate.dat")));
+
+            Assert.Equal(new[] { "9.0.0.0", "Update 9.0.0.0", update.update_id, "Version 9.0.0.0" }, File.ReadAllLines(DataFile("selfUpdate.dbd")));
+            Assert.Equal("True|False", File.ReadAllText(DataFile("selfUpdate.dat")));
+            var copied = Path.Combine(Path.GetDirectoryName(typeof(jalvaRioService).Assembly.Location), "selfupdate-test.txt");
+            Assert.Equal("new jalvaRio", File.ReadAllText(copied));
+            File.Delete(copied);
+
+            Restart();
+            TestData.WaitUntil(() => m_Server.Server.Reports.Count == 1);
+
+            var history = m_Db.GetHistory().Single();
+            Assert.Equal(new[] { jalvaRioId, "Update 9.0.0.0", "Success" }, new[] { history.SoftwareId, history.Name, history.Result });
+            Assert.Equal("9.0.0.0", m_Db.GetRegisteredSoftware(jalvaRioId).Version);
+            Assert.NotEqual(DateTime.MinValue, m_Db.GetLastInstallTime());
+            var report = m_Server.Server.Reports.Single();
+            Assert.Equal(new[] { update.update_id, m_Db.MachineId, "Success" }, new[] { report.update_id, report.machine_id, report.result });
+            Assert.False(File.Exists(DataFile("selfUpdate.dat")) || File.Exists(DataFile("selfUpdate.dbd")));
+        }
+
+        [Fact]
+        public void FailedSelfUpdateIsRecordedAtNextStart()
+        {
+            File.WriteAllLines(DataFile("selfUpdate.dbd"), new[] { "9.0.0.0", "Update 9.0.0.0", "upd-9", "Version 9.0.0.0" });
+            File.WriteAllText(DataFile("selfUpdate.dat"), "False|False");
+
+            Restart();
+            TestData.WaitUntil(() => m_Server.Server.Reports.Count == 1);
+
+            Assert.Equal("Failed", m_Db.GetHistory().Single().Result);
+            Assert.Equal("Failed", m_Server.Server.Reports.Single().result);
+            Assert.Equal(PathUtils.jalvaRioVersion, m_Db.GetRegisteredSoftware(jalvaRioId).Version);
+        }
+
+        [Fact]
+        public void SelfUpdateWaitsForTheConnectedWindow()
+        {
+            AddSelfUpdate();
+            m_Control.UIConnected();
+
+            m_Control.CheckForUpdates();
+            WaitForState(ProcessState.WaitingAuthorizeSelfUpdate);
+            m_Control.AllowSelfUpdate(false);
+            var status = WaitForState(ProcessState.Idle);
+            Assert.True(status.ShowMessage);
+            Assert.StartsWith("You rejected updating jalvaRio", status.Message);
+
+            m_Control.CheckForUpdates();
+            WaitForState(ProcessState.WaitingAuthorizeSelfUpdate);
+            Assert.False(File.Exists(DataFile("selfUpdate.dat")));
+            m_Control.AllowSelfUpdate(true);
+            TestData.WaitUntil(() => File.Exists(DataFile("selfUpdate.dat")));
+            File.Delete(Path.Combine(Path.GetDirectoryName(typeof(jalvaRioService).Assembly.Location), "selfupdate-test.txt"));
         }
     }
 }
