@@ -117,11 +117,11 @@ namespace jalvaRio
         {
             // Download and install messages carry progress, so they are refreshed on every tick,
             // not only when the state changes.
-            if (m_ServiceStatus.State == ProcessState.DWNLDUPDATE)
+            if (m_ServiceStatus.State == ProcessState.DownloadingUpdates)
             {
                 lbMessage2.Text = m_ServiceStatus.Message;
             }
-            else if (m_ServiceStatus.State == ProcessState.INSTALLUPDATES)
+            else if (m_ServiceStatus.State == ProcessState.InstallingUpdates)
             {
                 lbMessage2.Text = m_ServiceStatus.Message;
             }
@@ -134,15 +134,15 @@ namespace jalvaRio
 
             switch(m_ServiceStatus.State)
             {
-                case ProcessState.IDLE_IDLE:
+                case ProcessState.Idle:
                     {
                         UpdateTimes();
                         opmode = (OperationMode)m_TheDb.GetOperatingMode();
-                        if (opmode == OperationMode.AUTINSTALLALL)
+                        if (opmode == OperationMode.InstallAll)
                         {
                             lbMessageMain.Text = "You have selected to automatically install all updates";
                         }
-                        else if (opmode== OperationMode.AUTINSTALLSELECTED)
+                        else if (opmode== OperationMode.InstallSelected)
                         {
                             lbMessageMain.Text = "You have selected to automatically install selected updates";
                         }
@@ -163,7 +163,7 @@ namespace jalvaRio
                         StopWait();
                         break;
                     }
-                case ProcessState.CHECKUPDATESTARTED:
+                case ProcessState.CheckingUpdates:
                     {
                         lbMessageMain.Text = "Checking for updates ...";
                         lbMessage2.Text = "";
@@ -171,19 +171,19 @@ namespace jalvaRio
                         StartWait();
                         break;
                     }
-                case ProcessState.IDLE_INSTALLNEEDED:
+                case ProcessState.CheckedUpdates:
                     {
                         StopWait();
                         lbMessageMain.Text = "Updates are available";
                         break;
                     }
-                case ProcessState.DWNLDUPDATE:
+                case ProcessState.DownloadingUpdates:
                     {
                         lbMessageMain.Text = "Downloading updates";
                         lbMessage2.Text = m_ServiceStatus.Message;
                         break;
                     }
-                case ProcessState.IDLE_INITSELFUPDATE:
+                case ProcessState.WaitingAuthorizeSelfUpdate:
                     {
                         lbMessageMain.Text = "jalvaRio needs to update itself";
                         // Modal prompt on a tick; the timer stays stopped until it is answered.
@@ -200,11 +200,11 @@ namespace jalvaRio
                         }
                         break;
                     }
-                case ProcessState.IDLE_WAITINSTALL:
+                case ProcessState.RebootRequired:
                     {
                         break;
                     }
-                case ProcessState.INSTALLUPDATES:   
+                case ProcessState.InstallingUpdates:   
                     {
                         lbMessageMain.Text = "Installing Updates";
                         lbMessage2.Text = m_ServiceStatus.Message;
@@ -286,7 +286,7 @@ namespace jalvaRio
             OperationMode opmode = (OperationMode)m_TheDb.GetOperatingMode();
             switch (opmode)
             {
-                case OperationMode.AUTINSTALLALL:
+                case OperationMode.InstallAll:
                     {
                         // Set before SelectedIndex so the SelectionChanged handler sees no change
                         // and does not mark settings dirty.
@@ -295,14 +295,14 @@ namespace jalvaRio
                         lstApps.IsEnabled = false;
                         break;
                     }
-                case OperationMode.AUTINSTALLSELECTED:
+                case OperationMode.InstallSelected:
                     {
                         m_LastOperatingMode = 1;
                         combMode.SelectedIndex = 1;
                         lstApps.IsEnabled = true;
                         break;
                     }
-                case OperationMode.MANUALINSTALL:
+                case OperationMode.InstallManual:
                     {
                         m_LastOperatingMode = 2;
                         combMode.SelectedIndex = 2;
@@ -383,14 +383,14 @@ namespace jalvaRio
             m_bSettingsChanged = false;
 
             //Get new operating mode
-            OperationMode opmode = OperationMode.AUTINSTALLALL;
+            OperationMode opmode = OperationMode.InstallAll;
             if (combMode.SelectedIndex == 1)
             {
-                opmode = OperationMode.AUTINSTALLSELECTED;
+                opmode = OperationMode.InstallSelected;
             }
             else if (combMode.SelectedIndex == 2)
             {
-                opmode = OperationMode.MANUALINSTALL;
+                opmode = OperationMode.InstallManual;
             }
             // save to db
             m_TheDb.SetOperatingMode(opmode);

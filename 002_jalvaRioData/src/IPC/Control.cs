@@ -109,15 +109,22 @@ namespace jalvaRio.Data.IPC
                 serviceHost = new ServiceHost(typeof(jalvaRioControl), new Uri(IPCBaseAddress));
                 
 
+                serviceHost.AddServiceEndpoint(typeof(IControl), CreateBinding(), "Control");
+                serviceHost.Open();
+            }
+        }
+
+        /// <summary>
+        /// The binding of the service's endpoint, which Client uses as well.
+        /// </summary>
+        internal static NetNamedPipeBinding CreateBinding()
+        {
 				var binding = new NetNamedPipeBinding()
 				{
 					SendTimeout = new TimeSpan(0, 5, 0),
 					ReceiveTimeout = new TimeSpan(0, 5, 0)
 				};
-
-                serviceHost.AddServiceEndpoint(typeof(IControl), binding, "Control");
-                serviceHost.Open();
-            }
+				return binding;
         }
 
         public void Stop()
