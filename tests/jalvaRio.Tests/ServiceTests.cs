@@ -25,6 +25,9 @@ namespace jalvaRio.Tests
         readonly jalvaRioDb m_Db = new jalvaRioDb();
         readonly string m_InstallPath;
 
+        // The updater copies the self-update's file into its own folder, the one the service runs from.
+        static readonly string SelfUpdateCopy = Path.Combine(Path.GetDirectoryName(typeof(jalvaRioService).Assembly.Location), "selfupdate-test.txt");
+
         public ServiceTests()
         {
             m_Service = StartOnNewMachine();
@@ -50,7 +53,7 @@ namespace jalvaRio.Tests
             TestData.ClearDataFolder();
             var service = new jalvaRioService();
             service.StartService();
-            TestData.WaitUntil(() => File.Exists(PathUtils.jalvaRioDataPath + "\\registration.log"));
+            TestData.WaitUntil(() => File.Exists(DataFile("registration.log")));
             return service;
         }
 
@@ -178,7 +181,7 @@ namespace jalvaRio.Tests
             Assert.Equal("1.0.0.0", m_Db.GetRegisteredSoftware(ImimikId).Version);
             Assert.Empty(m_Server.Server.Reports);
         }
-    
+
         [Fact]
         public void SelfUpdateRunsTheUpdaterAndIsRecordedAtNextStart()
         {
@@ -189,9 +192,8 @@ namespace jalvaRio.Tests
 
             Assert.Equal(new[] { "9.0.0.0", "Update 9.0.0.0", update.update_id, "Version 9.0.0.0" }, File.ReadAllLines(DataFile("selfUpdate.dbd")));
             Assert.Equal("True|False", File.ReadAllText(DataFile("selfUpdate.dat")));
-            var copied = Path.Combine(Path.GetDirectoryName(typeof(jalvaRioService).Assembly.Location), "selfupdate-test.txt");
-            Assert.Equal("new jalvaRio", File.ReadAllText(copied));
-            File.Delete(copied);
+            Assert.Equal("new jalvaRio", File.ReadAllText(SelfUpdateCopy));
+            File.Delete(SelfUpdateCopy);
 
             Restart();
             TestData.WaitUntil(() => m_Server.Server.Reports.Count == 1);
@@ -237,7 +239,7 @@ namespace jalvaRio.Tests
             Assert.False(File.Exists(DataFile("selfUpdate.dat")));
             m_Control.AllowSelfUpdate(true);
             TestData.WaitUntil(() => File.Exists(DataFile("selfUpdate.dat")));
-            File.Delete(Path.Combine(Path.GetDirectoryName(typeof(jalvaRioService).Assembly.Location), "selfupdate-test.txt"));
+            File.Delete(SelfUpdateCopy);
         }
     }
 }
