@@ -64,6 +64,8 @@ namespace jalvaRio.Data
 						catch (Exception)
 						{
 							m_Connection.Close();
+							File.Delete(PathUtils.jalvaRioDbFile);
+							throw;
 						}
 					}
 				}
@@ -444,7 +446,7 @@ namespace jalvaRio.Data
 							hist.Id = (long)r["Id"];
 							hist.SoftwareId = (string)r["SoftwareId"];
 							hist.Name = (string)r["Name"];
-							hist.Description = (string)r["Description"];
+							hist.Description = r["Description"] as string;
 
 							hist.InstallDate = r.GetDateTime(r.GetOrdinal("InstallTime"));
 							hist.Result = (string)r["Result"];
@@ -532,6 +534,7 @@ namespace jalvaRio.Data
 				}
 				catch (Exception)
 				{
+					return false;
 				}
 			}
 			
@@ -722,7 +725,7 @@ namespace jalvaRio.Data
 
 				// Add rw permissions
 				SecurityIdentifier everyoneIdentifier = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-				FileSystemAccessRule rule = new FileSystemAccessRule(everyoneIdentifier, FileSystemRights.FullControl, AccessControlType.Allow);
+				FileSystemAccessRule rule = new FileSystemAccessRule(everyoneIdentifier, FileSystemRights.Read | FileSystemRights.Write, AccessControlType.Allow);
 				fSecurity.AddAccessRule(rule);
 
 				File.SetAccessControl(pathDb, fSecurity);

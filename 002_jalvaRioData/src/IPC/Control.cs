@@ -132,6 +132,7 @@ namespace jalvaRio.Data.IPC
             if (serviceHost != null)
             {
                 serviceHost.Close();
+                serviceHost = null;
             }
         }
 
