@@ -26,6 +26,8 @@ namespace jalvaRio
                 System.Environment.Exit(0);
                 return;
             }
+            // Any other argument opens no window, so nothing else would end the app.
+            Shutdown();
         }
     }
 }

@@ -107,7 +107,8 @@ namespace jalvaRio
             }
             catch (Exception)
             {
-                // Dropping the client makes the next tick reconnect from scratch.
+                // Closing and dropping the client makes the next tick reconnect from scratch.
+                m_IpcClient.Close();
                 m_IpcClient = null;
             }
             m_Timer.Start();
@@ -619,12 +620,20 @@ namespace jalvaRio
 
             UpdateUI("Loading configuration ...");
 
-            m_TheDb.OpenDb();
+            try
+            {
+                m_TheDb.OpenDb();
 
-            Thread.Sleep(400);
+                Thread.Sleep(400);
 
-            // The service is told about the UI only after the database is open.
-            m_IpcClient.Control.UIConnected();
+                // The service is told about the UI only after the database is open.
+                m_IpcClient.Control.UIConnected();
+            }
+            catch (Exception)
+            {
+                StartupFinished(false, "Failed to load configuration");
+                return;
+            }
                         
             UpdateUI("Loading configuration ... done");
 
@@ -638,7 +647,7 @@ namespace jalvaRio
             // A missing service or access error counts as not running.
             try
             {
-                ServiceController sc = new ServiceController("jalvaRio");
+                using ServiceController sc = new ServiceController("jalvaRio");
                 return sc.Status == ServiceControllerStatus.Running;
             }
             catch (Exception)

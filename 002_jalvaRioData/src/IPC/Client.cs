@@ -24,8 +24,8 @@ namespace jalvaRio.Data.IPC
         }
 
         /// <summary>
-        /// Closes channel and factory; a faulted one is aborted, so a failed call can be followed
-        /// by Close or Dispose.
+        /// Closes channel and factory; a faulted one, or one that fails to close, is aborted, so a
+        /// failed call can be followed by Close or Dispose.
         /// </summary>
         public void Close()
         {
@@ -52,7 +52,14 @@ namespace jalvaRio.Data.IPC
             }
             else
             {
-                communicationObject.Close();
+                try
+                {
+                    communicationObject.Close();
+                }
+                catch (Exception)
+                {
+                    communicationObject.Abort();
+                }
             }
         }
     }
