@@ -89,9 +89,11 @@ namespace jalvaRio.Service
                 {
                     m_ProcessStatus.State = ProcessState.Idle;
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-                    // do nothing for now
+                    m_ProcessStatus.Message = String.Format("Error: {0}", e.Message);
+                    m_ProcessStatus.ShowMessage = true;
+                    m_ProcessStatus.State = ProcessState.Idle;
                 }
 
                 this.m_UpdateTask = null;
@@ -169,7 +171,7 @@ namespace jalvaRio.Service
                 }
 
                 // restart the UI in the session it was running in
-                if (parts[1] == "True" && parts.Length > 2)
+                if (parts.Length > 2 && parts[1] == "True")
                 {
                     var exePath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                     exePath = String.Format(@"{0}\jalvaRio.exe", exePath);
@@ -412,6 +414,7 @@ namespace jalvaRio.Service
                     var mes = String.Format("While starting imimik service\n{0}", ex);
                     WriteToUpdateLog(mes);
                 }
+                imimikSrv.Dispose();
             }
 
             if (uiWasRunning)
@@ -719,11 +722,11 @@ namespace jalvaRio.Service
 
                 soft.Update = update;
 
-                if (((int)soft.arch & 2) == 2)
+                if (((int)regApp.Arch & 2) == 2)
                 {
                     soft.Update.Files = updFiles.Where(f => f.is_64_bit).ToList();
                 }
-                else if (((int)soft.arch & 1) == 1)
+                else if (((int)regApp.Arch & 1) == 1)
                 {
                     soft.Update.Files = updFiles.Where(f => !f.is_64_bit).ToList();
                 }
@@ -790,7 +793,7 @@ namespace jalvaRio.Service
 
                 var result = ver1.CompareTo(ver2);
 
-                if (result != 0)
+                if (result < 0)
                     return true;
             }
             catch (Exception)

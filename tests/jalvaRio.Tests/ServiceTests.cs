@@ -143,6 +143,11 @@ namespace jalvaRio.Tests
             Assert.True(status.ShowMessage);
             Assert.Equal("No update found", status.Message);
 
+            m_Server.AddFile(m_Server.AddUpdate(ImimikId, "0.9.0.0"), "imimik.txt", "older imimik");
+            CheckForUpdates();
+            Assert.Equal("No update found", m_Control.GetProcessState().Message);
+            Assert.False(File.Exists(Installed("imimik.txt")));
+
             m_Server.AddFile(m_Server.AddUpdate(ImimikId, "2.0.0.0"), "imimik.txt", "new imimik");
             m_Db.SetSoftwareSelected(ImimikId, false);
             CheckForUpdates();

@@ -43,9 +43,12 @@ namespace jalvaRio.Tests
             return port;
         }
 
-        public void AddSoftware(string softwareId, string version, SoftwareArch arch = SoftwareArch.Arch_x86)
+        /// <summary>
+        /// Adds a software with no architecture, which the server does not send.
+        /// </summary>
+        public void AddSoftware(string softwareId, string version)
         {
-            Softwares.Add(new Software() { software_id = softwareId, software_name = "Software " + softwareId, curr_version = version, arch = arch });
+            Softwares.Add(new Software() { software_id = softwareId, software_name = "Software " + softwareId, curr_version = version });
             Write();
         }
 
