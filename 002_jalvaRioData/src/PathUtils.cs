@@ -36,8 +36,7 @@ namespace jalvaRio.Data
             {
                 // This is the folder of the executing assembly's file, not the process working
                 // directory.
-                string jalvaRioInstallPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                return jalvaRioInstallPath;
+                return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             }
         }
 
@@ -45,8 +44,7 @@ namespace jalvaRio.Data
         {
             get
             {
-                string jalvaRioVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
-                return jalvaRioVersion;
+                return Assembly.GetExecutingAssembly().GetName().Version.ToString();
             }
         }
 
@@ -56,8 +54,7 @@ namespace jalvaRio.Data
             {
                 // The downloads folder, database file and update log all sit under this path, so
                 // changing it moves all three.
-                string jalvaRioDataPath = String.Format("{0}\\Telmetra\\jalvaRio", DataPath);
-                return jalvaRioDataPath;
+                return String.Format("{0}\\Telmetra\\jalvaRio", DataPath);
             }
         }
 
@@ -65,8 +62,7 @@ namespace jalvaRio.Data
         {
             get
             {
-                string downloadsFolder = String.Format("{0}\\Downloads", jalvaRioDataPath);
-                return downloadsFolder;
+                return String.Format("{0}\\Downloads", jalvaRioDataPath);
             }
         }
 
@@ -74,8 +70,7 @@ namespace jalvaRio.Data
         {
             get
             {
-                string jalvaRioDbFile = String.Format("{0}\\jalvaRio.db", jalvaRioDataPath);
-                return jalvaRioDbFile;
+                return String.Format("{0}\\jalvaRio.db", jalvaRioDataPath);
             }
         }
 
@@ -83,8 +78,7 @@ namespace jalvaRio.Data
         {
             get
             {
-                string updateLogFileName = $"{jalvaRioDataPath}\\update.log";
-                return updateLogFileName;
+                return $"{jalvaRioDataPath}\\update.log";
             }
         }
 

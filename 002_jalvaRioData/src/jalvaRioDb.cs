@@ -53,7 +53,7 @@ namespace jalvaRio.Data
 				// create a new db file
 				if (bNewDb)
 				{
-					using (var conn = (m_Connection = new SQLiteConnection(m_ConnectionString)))
+					using (m_Connection = new SQLiteConnection(m_ConnectionString))
 					{
 						try
 						{
@@ -247,15 +247,13 @@ namespace jalvaRio.Data
 					return null;
 				}
 
-				var machine = new jalvaRio.Data.Api.Machine()
+				return new jalvaRio.Data.Api.Machine()
 				{
 					machine_id = machineId,
 					machine_name = MachineName,
 					client_version = ClientVersion,
 					os_info = OSInfo
 				};
-
-				return machine;
 			}
 
             set
@@ -698,7 +696,7 @@ namespace jalvaRio.Data
 				cmd.ExecuteNonQuery();
 				cmd.CommandText = "INSERT INTO Info (Key, Value) VALUES('OperationMode', 'InstallAll')";
 				cmd.ExecuteNonQuery();
-                RegisterSoftware("40425E6E-10A8-4FB6-89FB-0C516688EEF5", "jalvaRio", 1, PathUtils.jalvaRioVersion, PathUtils.jalvaRioInstallPath);
+                RegisterSoftware("40425E6E-10A8-4FB6-89FB-0C516688EEF5", "jalvaRio", (int)SoftwareArch.Arch_x86, PathUtils.jalvaRioVersion, PathUtils.jalvaRioInstallPath);
 				cmd.CommandText = "INSERT INTO Info (Key, Value) VALUES('LastCheckTime', @val)";
 				cmd.Parameters.AddWithValue("@val", DateTime.MinValue);
 				cmd.ExecuteNonQuery();

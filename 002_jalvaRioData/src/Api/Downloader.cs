@@ -42,9 +42,9 @@ namespace jalvaRio.Data.Api
         {
             if (onDownloadProgress != null)
             {
-                long downloadSpeed = e.BytesTransferred - m_LastDownloadSize;
+                long sizeDone = e.BytesTransferred - m_LastDownloadSize;
                 m_LastDownloadSize = e.BytesTransferred;
-                onDownloadProgress(e.TotalBytes, downloadSpeed, e.ProgressPercentage);
+                onDownloadProgress(e.TotalBytes, sizeDone, e.ProgressPercentage);
             }
         }
 
