@@ -277,13 +277,13 @@ namespace jalvaRio.Service
             //  Update description
             try
             {
-                var csvFile = String.Format(@"{0}\selfUpdate.dbd", PathUtils.jalvaRioDataPath);
+                var dbdFile = String.Format(@"{0}\selfUpdate.dbd", PathUtils.jalvaRioDataPath);
                 var desc = new StringBuilder();
                 desc.AppendLine(soft.curr_version);
                 desc.AppendLine(soft.Update.update_name);
                 desc.AppendLine(soft.Update.update_id);
                 desc.AppendLine(soft.Update.description);
-                File.WriteAllText(csvFile, desc.ToString());
+                File.WriteAllText(dbdFile, desc.ToString());
             }
             catch (Exception)
             {
@@ -722,11 +722,11 @@ namespace jalvaRio.Service
 
                 soft.Update = update;
 
-                if (((int)regApp.Arch & 2) == 2)
+                if (regApp.Arch.HasFlag(SoftwareArch.Arch_x64))
                 {
                     soft.Update.Files = updFiles.Where(f => f.is_64_bit).ToList();
                 }
-                else if (((int)regApp.Arch & 1) == 1)
+                else if (regApp.Arch.HasFlag(SoftwareArch.Arch_x86))
                 {
                     soft.Update.Files = updFiles.Where(f => !f.is_64_bit).ToList();
                 }
@@ -898,8 +898,8 @@ namespace jalvaRio.Service
 
                 try
                 {
-                    var csvFile = String.Format(@"{0}\registration.log", PathUtils.jalvaRioDataPath);
-                    File.WriteAllText(csvFile, sb.ToString());
+                    var logFile = String.Format(@"{0}\registration.log", PathUtils.jalvaRioDataPath);
+                    File.WriteAllText(logFile, sb.ToString());
                 }
                 catch (Exception)
                 {
@@ -917,8 +917,8 @@ namespace jalvaRio.Service
             sb1.AppendLine("Machine Registration - Success" + "\r\n");
             try
             {
-                var csvFile = String.Format(@"{0}\registration.log", PathUtils.jalvaRioDataPath);
-                File.WriteAllText(csvFile, sb1.ToString());
+                var logFile = String.Format(@"{0}\registration.log", PathUtils.jalvaRioDataPath);
+                File.WriteAllText(logFile, sb1.ToString());
             }
             catch (Exception)
             {
@@ -956,8 +956,8 @@ namespace jalvaRio.Service
 
                 try
                 {
-                    var csvFile = String.Format(@"{0}\registration.log", PathUtils.jalvaRioDataPath);
-                    File.WriteAllText(csvFile, sb.ToString());
+                    var logFile = String.Format(@"{0}\registration.log", PathUtils.jalvaRioDataPath);
+                    File.WriteAllText(logFile, sb.ToString());
                 }
                 catch (Exception)
                 {
@@ -973,8 +973,8 @@ namespace jalvaRio.Service
             sb1.AppendLine("Machine Registration Update - Success" + "\r\n");
             try
             {
-                var csvFile = String.Format(@"{0}\registration.log", PathUtils.jalvaRioDataPath);
-                File.WriteAllText(csvFile, sb1.ToString());
+                var logFile = String.Format(@"{0}\registration.log", PathUtils.jalvaRioDataPath);
+                File.WriteAllText(logFile, sb1.ToString());
             }
             catch (Exception)
             {
