@@ -33,7 +33,7 @@ namespace jalvaRio
         private DispatcherTimer m_Timer = null;
 
         /// <summary>
-        /// Latest state polled from the service on the timer thread-free dispatcher tick.
+        /// Latest state polled from the service on each timer tick.
         /// </summary>
         private ProcessStatus m_ServiceStatus;
 
@@ -138,7 +138,7 @@ namespace jalvaRio
                 case ProcessState.Idle:
                     {
                         UpdateTimes();
-                        opmode = (OperationMode)m_TheDb.GetOperatingMode();
+                        opmode = m_TheDb.GetOperatingMode();
                         if (opmode == OperationMode.InstallAll)
                         {
                             lbMessageMain.Text = "You have selected to automatically install all updates";
@@ -284,7 +284,7 @@ namespace jalvaRio
 
         private void LoadSettings()
         {
-            OperationMode opmode = (OperationMode)m_TheDb.GetOperatingMode();
+            OperationMode opmode = m_TheDb.GetOperatingMode();
             switch (opmode)
             {
                 case OperationMode.InstallAll:
