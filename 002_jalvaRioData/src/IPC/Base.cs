@@ -41,9 +41,9 @@ namespace jalvaRio.Data.IPC
     /// <param name="name">Name of software.</param>
     /// <param name="arch">Architecture of software.
     /// For example:
-    /// 1 = jalvaRio.SoftwareArch.Arch_x86
-    /// 2 = jalvaRio.SoftwareArch.Arch_x64
-    /// 3 = jalvaRio.SoftwareArch.Arch_x86_64</param>
+    /// 1 = jalvaRio.Data.SoftwareArch.Arch_x86
+    /// 2 = jalvaRio.Data.SoftwareArch.Arch_x64
+    /// 3 = jalvaRio.Data.SoftwareArch.Arch_x86_64</param>
     /// <param name="version">Current version.</param>
     /// <param name="installPath">Path where the software was installed.</param>
     [OperationContract]
